@@ -15,10 +15,10 @@ internal class Program
         {
             var k = Console.ReadKey(true);
             if (k.Key == ConsoleKey.Enter) return b.ToString();
-            // Backspace drops the last character only if there is one. Every other key, control
-            // keys included, is appended as its KeyChar.
+            // Backspace drops the last character only if there is one. Every other key is appended
+            // as its KeyChar, except a control character (arrows, Tab, Escape…).
             if (k.Key == ConsoleKey.Backspace) { if (b.Length > 0) b.Length--; }
-            else b.Append(k.KeyChar);
+            else if (!char.IsControl(k.KeyChar)) b.Append(k.KeyChar);
         }
     }
 

@@ -11,7 +11,7 @@ public sealed class Logger(string path)
         if (path.Length == 0) return;
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
             // The size check runs before the append, so the file can pass 5,000,000 bytes by one
             // line. The old ".1" file is replaced, which keeps at most two files.
             if (File.Exists(path) && new FileInfo(path).Length > 5_000_000)

@@ -62,7 +62,8 @@ public sealed class ServiceLayer : IDisposable
             var n = JsonNode.Parse(body);
             // Takes the message from error.message.value, or from error.message when that is a
             // plain string; otherwise the whole body is used.
-            return $"HTTP {(int)r.StatusCode}: " + (n?["error"]?["message"]?["value"] ?? n?["error"]?["message"] ?? (JsonNode)body);
+            var m = n?["error"]?["message"];
+            return $"HTTP {(int)r.StatusCode}: " + ((m as JsonObject)?["value"] ?? m ?? (JsonNode)body);
         }
         catch { return $"HTTP {(int)r.StatusCode}: " + body[..Math.Min(body.Length, 300)]; }
     }
