@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 namespace EcfSapAgente.Tests;
@@ -13,14 +14,14 @@ public class ReglasTests : ConStandins
     }.ToJsonString();
 
     /// <summary>An e-CF API that answers info with these fields and emitir with what the test says of each document.</summary>
-    private static Task<Microsoft.AspNetCore.Builder.WebApplication> Api(string info, Func<string, string> emitir,
+    private static Task<WebApplication> Api(string info, Func<string, string> emitir,
         Func<JsonNode, string>? estado = null) => Agente.Guion((ruta, b) =>
         ruta.EndsWith("/info") ? (200, $$"""{"desde":"2026-01-01",{{info}}}""")
         : ruta.EndsWith("/emitir") ? (200, emitir($"{b!["objeto"]}{b["documentoB1"]!["DocEntry"]}"))
         : ruta.EndsWith("/estado") ? (200, $$"""{"items":[{{string.Join(",", b!["items"]!.AsArray().Select(i => estado!(i!)))}}]}""")
         : ruta.EndsWith("/qr") ? (500, "sin QR") : (200, "{}"));
 
-    private async Task<JsonObject> Preparado(Microsoft.AspNetCore.Builder.WebApplication api)
+    private async Task<JsonObject> Preparado(WebApplication api)
     {
         var ajustes = Agente.Ajustes(Sap.Url(), api.Url(), Qr);
         await Agente.Correr(ajustes, "preparar");
@@ -36,8 +37,8 @@ public class ReglasTests : ConStandins
     public void Config_rechaza_lo_que_falta(string clave, string valor, string mensaje)
     {
         var ajustes = Agente.Ajustes("https://localhost:1", "http://localhost:1");
-        var (seccion, campo) = (clave.Split('.')[0], clave.Split('.')[1]);
-        ajustes[seccion]![campo] = valor;
+        var ruta = clave.Split('.');
+        ajustes[ruta[0]]![ruta[1]] = valor;
         File.WriteAllText(Config.FilePath, ajustes.ToJsonString());
         Assert.StartsWith(mensaje, Assert.Throws<InvalidOperationException>(Config.Load).Message);
     }
