@@ -63,7 +63,7 @@ public sealed class ServiceLayer : IDisposable
             // Takes the message from error.message.value, or from error.message when that is a
             // plain string; otherwise the whole body is used.
             var m = n?["error"]?["message"];
-            return $"HTTP {(int)r.StatusCode}: " + ((m as JsonObject)?["value"] ?? m ?? (JsonNode)body);
+            return $"HTTP {(int)r.StatusCode}: " + ((m as JsonObject)?["value"] ?? m ?? body);
         }
         catch { return $"HTTP {(int)r.StatusCode}: " + body[..Math.Min(body.Length, 300)]; }
     }
